@@ -1,9 +1,12 @@
+using Shell.Core.Models;
+
 namespace Shell.Core.Interfaces;
 
 /// <summary>
 /// Service for managing application configuration.
+/// 設定管理サービス
 /// </summary>
-public interface IConfigurationService
+public partial interface IConfigurationService
 {
     /// <summary>
     /// Event raised when configuration changes.
@@ -47,6 +50,41 @@ public interface IConfigurationService
     /// Saves configuration to disk.
     /// </summary>
     Task SaveAsync();
+
+    /// <summary>
+    /// シェル全体の設定を取得
+    /// </summary>
+    ShellSettings GetSettings();
+
+    /// <summary>
+    /// シェル全体の設定を保存
+    /// </summary>
+    Task SaveSettingsAsync(ShellSettings settings);
+
+    /// <summary>
+    /// MCPの設定を取得
+    /// </summary>
+    McpConfiguration? GetPluginConfiguration(string pluginId);
+
+    /// <summary>
+    /// MCPの設定を保存
+    /// </summary>
+    Task SavePluginConfigurationAsync(string pluginId, McpConfiguration config);
+
+    /// <summary>
+    /// MCP固有設定を型付きで取得
+    /// </summary>
+    T? GetTypedConfiguration<T>(string pluginId) where T : class;
+
+    /// <summary>
+    /// MCP固有設定を型付きで保存
+    /// </summary>
+    Task SaveTypedConfigurationAsync<T>(string pluginId, T config) where T : class;
+
+    /// <summary>
+    /// MCPの設定をデフォルトにリセット
+    /// </summary>
+    Task ResetPluginConfigurationAsync(string pluginId);
 }
 
 /// <summary>

@@ -1,3 +1,7 @@
+/*
+ * Declares license operations (machine code, license info, key activation, deactivation and
+ * tier-availability checks) plus a LicenseChanged event carrying LicenseInfo.
+ */
 using Shell.Core.Models;
 
 namespace Shell.Core.Interfaces;
@@ -6,12 +10,12 @@ namespace Shell.Core.Interfaces;
 /// Service for license validation and trial management.
 /// Shell-level licensing is separate from per-MCP licensing.
 /// </summary>
-public interface ILicenseService
+public partial interface ILicenseService
 {
     /// <summary>
     /// Event raised when license status changes.
     /// </summary>
-    event EventHandler<LicenseChangedEventArgs>? LicenseChanged;
+    event EventHandler<LicenseInfo>? LicenseChanged;
 
     /// <summary>
     /// Gets current license information.
@@ -65,6 +69,11 @@ public interface ILicenseService
     /// <param name="currentInstalledCount">Currently installed paid MCPs.</param>
     /// <returns>True if more MCPs can be installed.</returns>
     Task<InstallationCheckResult> CanInstallMcpAsync(int currentInstalledCount);
+
+    string GetMachineCode();
+    Task<LicenseInfo> GetLicenseInfoAsync();
+    Task<bool> DeactivateAsync();
+    bool IsFeatureAvailable(LicenseTier requiredTier);
 }
 
 /// <summary>

@@ -1,7 +1,9 @@
 /*
  * Defines the settings the host keeps: application-wide ShellSettings holding a map of per-plugin
- * McpConfiguration entries, each with logging, transport and auto-start options.
+ * McpConfiguration entries, each with logging, transport and auto-start options, and the values
+ * stored by key.
  */
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace Shell.Core.Models;
@@ -39,4 +41,10 @@ public class ShellSettings
     public bool StartMinimized { get; set; }
     public string? ActivePluginId { get; set; }
     public Dictionary<string, McpConfiguration> PluginConfigs { get; set; } = new();
+    /// <summary>
+    /// Values set by key; like ExtendedProperties above, they stand beside the named settings in
+    /// the same file.
+    /// </summary>
+    [JsonExtensionData]
+    public Dictionary<string, JsonElement>? Values { get; set; }
 }

@@ -142,6 +142,58 @@ public class ConfigurationManager : IConfigurationService
         ConfigurationChanged?.Invoke(this, new ConfigurationChangedEventArgs { PluginId = pluginId });
     }
 
+    /// <inheritdoc />
+    public T? Get<T>(string key, T? defaultValue = default)
+    {
+        var values = GetSettings().Values;
+        return values != null && values.TryGetValue(key, out var value)
+            ? value.Deserialize<T>(JsonOptions)
+            : defaultValue;
+    }
+
+    /// <inheritdoc />
+    public void Set<T>(string key, T value)
+    {
+        var settings = GetSettings();
+        lock (_lock)
+        {
+            settings.Values ??= new Dictionary<string, JsonElement>();
+            settings.Values[key] = JsonSerializer.SerializeToElement(value, JsonOptions);
+        }
+
+        ConfigurationChanged?.Invoke(this, new ConfigurationChangedEventArgs { IsShellSettings = true });
+    }
+
+    /// <inheritdoc />
+    public T? GetPluginConfig<T>(string pluginId) where T : new()
+    {
+        var configPath = GetPluginConfigPath(pluginId);
+
+        if (!File.Exists(configPath))
+            return new T();
+
+        try
+        {
+            return JsonSerializer.Deserialize<T>(File.ReadAllText(configPath), JsonOptions) ?? new T();
+        }
+        catch
+        {
+            return new T();
+        }
+    }
+
+    /// <inheritdoc />
+    public void SavePluginConfig<T>(string pluginId, T config)
+    {
+        EnsureDirectoryExists();
+        File.WriteAllText(GetPluginConfigPath(pluginId), JsonSerializer.Serialize(config, JsonOptions));
+
+        ConfigurationChanged?.Invoke(this, new ConfigurationChangedEventArgs { PluginId = pluginId });
+    }
+
+    /// <inheritdoc />
+    public Task SaveAsync() => SaveSettingsAsync(GetSettings());
+
     #endregion
 
     #region Private Methods

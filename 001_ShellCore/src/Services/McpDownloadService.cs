@@ -25,7 +25,7 @@ public class McpDownloadService : IMcpDownloadService, IDisposable
     {
         _httpClient = new HttpClient
         {
-            BaseAddress = new Uri(licenseServerUrl ?? DefaultLicenseServerUrl),
+            BaseAddress = new Uri(licenseServerUrl ?? ServerUrl.Configured ?? DefaultLicenseServerUrl),
             Timeout = TimeSpan.FromMinutes(5) // Longer timeout for downloads
         };
 

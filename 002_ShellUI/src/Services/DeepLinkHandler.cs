@@ -2,6 +2,7 @@ using System;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Threading.Tasks;
+using Shell.Core.Services;
 
 namespace Shell.UI.Services;
 
@@ -25,7 +26,7 @@ public class DeepLinkHandler
         // rather than per link.
         _httpClient = new HttpClient
         {
-            BaseAddress = new Uri(serverUrl ?? DefaultLicenseServerUrl),
+            BaseAddress = new Uri(serverUrl ?? ServerUrl.Configured ?? DefaultLicenseServerUrl),
             Timeout = TimeSpan.FromSeconds(30)
         };
     }

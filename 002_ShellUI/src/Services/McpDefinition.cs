@@ -194,7 +194,7 @@ public partial class McpDefinition : ObservableObject
     public string InstallButtonText => InstallationStatus switch
     {
         McpInstallationStatus.NotInstalled => "Install",
-        McpInstallationStatus.Downloading => "Installing...",
+        McpInstallationStatus.Installing => "Installing...",
         McpInstallationStatus.Installed => HasUpdate ? "Update" : "Installed",
         McpInstallationStatus.UpdateAvailable => "Update Available",
         McpInstallationStatus.Updating => "Updating...",

@@ -192,7 +192,7 @@ public partial class McpService : ObservableObject
             var mcp = McpList.FirstOrDefault(m => m.Id == mcpProductId);
             if (mcp == null) return;
 
-            mcp.InstallationStatus = McpInstallationStatus.Downloading;
+            mcp.InstallationStatus = McpInstallationStatus.Installing;
             
             var progress = new Progress<double>(p =>
             {

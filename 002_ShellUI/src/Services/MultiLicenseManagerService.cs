@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using Shell.Core.Interfaces;
+using Shell.Core.Services;
 using ShellMcpStatus = Shell.Core.Interfaces.McpLicenseStatus;
 
 namespace Shell.UI.Services
@@ -34,11 +35,13 @@ namespace Shell.UI.Services
 
         public event EventHandler<McpLicenseStatusChangedEventArgs>? StatusChanged;
 
+        public string MachineFingerprint => _machineFingerprint;
+
         public MultiLicenseManagerService(string? licenseServerUrl = null, string? machineFingerprint = null)
         {
             _httpClient = new HttpClient
             {
-                BaseAddress = new Uri(licenseServerUrl ?? DefaultLicenseServerUrl),
+                BaseAddress = new Uri(licenseServerUrl ?? ServerUrl.Configured ?? DefaultLicenseServerUrl),
                 Timeout = TimeSpan.FromSeconds(10)
             };
             _challengeAuth = new ChallengeResponseAuth(_httpClient, null);

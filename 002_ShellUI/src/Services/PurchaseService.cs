@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Shell.Core.Services;
 
 namespace Shell.UI.Services;
 
@@ -36,6 +37,15 @@ internal class SyncBundleApiResponse
     public string? Error { get; set; }
 }
 
+internal class SyncSubscriptionInfo
+{
+    public string McpProductId { get; set; } = "";
+    public string? LicenseKey { get; set; }
+    public string? Status { get; set; }
+    public string? ExpiresAt { get; set; }
+    public string? Signature { get; set; }
+}
+
 internal class SyncTrialInfo
 {
     public string McpProductId { get; set; } = "";
@@ -54,7 +64,7 @@ public class PurchaseService
 
     public PurchaseService(string? licenseServerUrl = null)
     {
-        _baseUrl = licenseServerUrl ?? DefaultLicenseServerUrl;
+        _baseUrl = licenseServerUrl ?? ServerUrl.Configured ?? DefaultLicenseServerUrl;
         // BaseAddress is fixed once here, so every call below uses a relative path; a malformed
         // URL passed in throws from this constructor rather than from a later request.
         _httpClient = new HttpClient
@@ -490,6 +500,28 @@ public class SessionStatus
     public string? CustomerEmail { get; set; }
     public string? SubscriptionId { get; set; }
     public string? McpProductId { get; set; }
+}
+
+/// <summary>
+/// A catalogue product as the server lists it
+/// </summary>
+public class McpProductInfo
+{
+    public string Id { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string Description { get; set; } = string.Empty;
+    public string Version { get; set; } = string.Empty;
+    public decimal MonthlyPrice { get; set; }
+    public decimal YearlyPrice { get; set; }
+    public decimal StandardYearlyPrice { get; set; }
+    public decimal ProYearlyPrice { get; set; }
+    public int YearlySavingsPercent { get; set; }
+    public int DiscountPercent { get; set; }
+    public int TrialDays { get; set; }
+    public bool IsAvailable { get; set; }
+    public int ToolCount { get; set; }
+    public List<string> SupportedPlatforms { get; set; } = new();
+    public List<string> Features { get; set; } = new();
 }
 
 // Internal response models for API parsing

@@ -137,6 +137,17 @@ public class AppSettings
 }
 
 /// <summary>
+/// Startup and tray settings model
+/// </summary>
+public class StartupSettings
+{
+    public bool StartWithWindows { get; set; }
+    public bool MinimizeToTray { get; set; } = true;
+    public bool StartMinimized { get; set; }
+    public bool ShowNotifications { get; set; } = true;
+}
+
+/// <summary>
 /// Connection settings model
 /// </summary>
 public class ConnectionSettings

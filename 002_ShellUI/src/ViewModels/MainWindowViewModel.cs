@@ -27,10 +27,10 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty] private ViewModelBase? _currentPage;
     [ObservableProperty] private string _licenseStatusText = "Free";
     
-    public MainWindowViewModel()
+    public MainWindowViewModel(MultiLicenseManagerService? licenseManager = null)
     {
         _mcpService = McpService.Instance;
-        _licenseManager = new MultiLicenseManagerService();
+        _licenseManager = licenseManager ?? new MultiLicenseManagerService();
 
         // Subscribe to MCP count changes to update status indicator
         _mcpService.PropertyChanged += (s, e) =>
