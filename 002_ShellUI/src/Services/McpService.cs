@@ -477,16 +477,21 @@ public partial class McpService : ObservableObject
         return await _downloadService.GetAccessibleToolsAsync(mcpProductId, machineFingerprint);
     }
 
-    public async Task StartMcpServerAsync(McpDefinition mcp)
+    public async Task<ServiceStatus> StartMcpServerAsync(McpDefinition mcp)
     {
+        if (mcp.IsLocked)
+        {
+            return ServiceStatus.Error(mcp.LockReason ?? "License required");
+        }
+
         var executablePath = GetMcpExecutablePath(mcp);
         
         if (!File.Exists(executablePath))
         {
-            return;
+            return ServiceStatus.Stopped;
         }
 
-        await _processManager.StartProcessAsync(
+        return await _processManager.StartProcessAsync(
             mcp.Id,
             executablePath,
             null,

@@ -44,7 +44,7 @@ namespace Shell.UI.Services
                 BaseAddress = new Uri(licenseServerUrl ?? ServerUrl.Configured ?? DefaultLicenseServerUrl),
                 Timeout = TimeSpan.FromSeconds(10)
             };
-            _challengeAuth = new ChallengeResponseAuth(_httpClient, null);
+            _challengeAuth = new ChallengeResponseAuth(_httpClient, () => _machineFingerprint);
             _machineFingerprint = machineFingerprint ?? GetMachineFingerprint();
             _bundlePath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),

@@ -66,7 +66,7 @@ public partial class McpStoreViewModel : ViewModelBase
         _getMachineFingerprint = getMachineFingerprint;
 
         // Load products on construction (fire and forget)
-        _ = Task.Run(async () => await LoadProductsAsync());
+        _ = LoadProductsAsync();
     }
 
     [RelayCommand]
@@ -79,8 +79,7 @@ public partial class McpStoreViewModel : ViewModelBase
         {
             var products = await _purchaseService.GetAvailableProductsAsync();
 
-            // Products is cleared and refilled in place. When this runs from the constructor's
-            // Task.Run, these changes happen off the UI thread.
+            // Products is cleared and refilled in place, on the thread that started the load.
             Products.Clear();
             var mcpService = McpService.Instance;
             var fingerprint = _getMachineFingerprint();

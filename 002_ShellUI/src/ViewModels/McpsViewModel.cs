@@ -64,6 +64,12 @@ public partial class McpsViewModel : ViewModelBase
     [RelayCommand]
     private async Task ToggleMcpAsync(McpDefinition mcp)
     {
+        // A locked MCP stays off; its LockReason is shown instead.
+        if (mcp.IsLocked)
+        {
+            return;
+        }
+
         // The flag is flipped before the start/stop call, so the service sees the new state; if
         // the call throws, the flag stays flipped and nothing is saved.
         mcp.IsEnabled = !mcp.IsEnabled;
