@@ -21,8 +21,9 @@ public static class TestEnvironment
     [ModuleInitializer]
     internal static void Initialize()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(DataRoot, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(DataRoot, "data"));
+        // GetFolderPath answers "" for a folder that does not exist, so both are made first.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(DataRoot, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(DataRoot, "data")).FullName);
         var server = StubServerApp.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
         server.StartAsync().GetAwaiter().GetResult();
         ServerAddress = server.Urls.First();
