@@ -37,6 +37,12 @@ public class CoreTests
         await reloaded.ResetPluginConfigurationAsync("notes-mcp");
         Assert.Null(new ConfigurationManager(dir).GetPluginConfiguration("notes-mcp"));
         Assert.Equal("default", new ConfigurationManager(dir).GetPluginConfig<Sample>("notes-mcp")!.Name);
+
+        // Plugins that save or reset at the same time each keep their own change
+        var ids = Enumerable.Range(100, 400).Select(i => $"plugin-{i}").ToList();
+        await Task.WhenAll(ids.Select(id => Task.Run(() => reloaded.SavePluginConfigurationAsync(id, new McpConfiguration { PluginId = id }))));
+        await Task.WhenAll(ids.Take(200).Select(id => Task.Run(() => reloaded.ResetPluginConfigurationAsync(id))));
+        Assert.Equal(ids.Skip(200), new ConfigurationManager(dir).GetSettings().PluginConfigs.Keys.Order());
     }
 
     [Fact]
@@ -91,6 +97,17 @@ public class CoreTests
         await processes.SendInputAsync("cat", "hello tools");
         for (var i = 0; i < 50 && processes.GetOutputLog("cat").Count == 0; i++) await Task.Delay(100);
         Assert.Contains("hello tools", processes.GetOutputLog("cat"));
+
+        // Logs read while the child writes fast come back whole, each a run of consecutive numbers
+        Assert.Equal(ServiceState.Running, (await processes.StartProcessAsync("seq", "/usr/bin/seq", "999999999", null, null)).State);
+        await Task.Factory.StartNew(() =>
+        {
+            for (var i = 0; i < 500; i++)
+            {
+                var lines = processes.GetOutputLog("seq", 1000).Select(long.Parse).ToList();
+                Assert.Equal(Enumerable.Range(0, lines.Count).Select(k => lines[0] + k), lines);
+            }
+        }, TaskCreationOptions.LongRunning);
 
         Assert.True(await processes.StopProcessAsync("cat"));
         Assert.NotEqual(ServiceState.Running, (await processes.GetStatusAsync("cat")).State);

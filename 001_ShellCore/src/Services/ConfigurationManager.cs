@@ -50,9 +50,10 @@ public class ConfigurationManager : IConfigurationService
                     var json = File.ReadAllText(_settingsFilePath);
                     _cachedSettings = JsonSerializer.Deserialize<ShellSettings>(json, JsonOptions);
                 }
-                catch
+                catch (JsonException)
                 {
-                    // Corrupted file, create new settings
+                    // Corrupted file, create new settings; a file that can't be read is not
+                    // replaced by defaults, its error reaches the caller
                 }
             }
 
@@ -62,18 +63,29 @@ public class ConfigurationManager : IConfigurationService
     }
 
     private readonly object _lock = new();
+    private readonly SemaphoreSlim _writeLock = new(1, 1);
 
     /// <inheritdoc />
     public async Task SaveSettingsAsync(ShellSettings settings)
     {
-        lock (_lock)
+        // One save at a time, each writing what the settings hold when its turn comes
+        await _writeLock.WaitAsync();
+        try
         {
-            _cachedSettings = settings;
+            string json;
+            lock (_lock)
+            {
+                _cachedSettings = settings;
+                json = JsonSerializer.Serialize(settings, JsonOptions);
+            }
+
+            EnsureDirectoryExists();
+            await File.WriteAllTextAsync(_settingsFilePath, json);
         }
-        
-        EnsureDirectoryExists();
-        var json = JsonSerializer.Serialize(settings, JsonOptions);
-        await File.WriteAllTextAsync(_settingsFilePath, json);
+        finally
+        {
+            _writeLock.Release();
+        }
         
         ConfigurationChanged?.Invoke(this, new ConfigurationChangedEventArgs { IsShellSettings = true });
     }
@@ -82,14 +94,20 @@ public class ConfigurationManager : IConfigurationService
     public McpConfiguration? GetPluginConfiguration(string pluginId)
     {
         var settings = GetSettings();
-        return settings.PluginConfigs.TryGetValue(pluginId, out var config) ? config : null;
+        lock (_lock)
+        {
+            return settings.PluginConfigs.TryGetValue(pluginId, out var config) ? config : null;
+        }
     }
 
     /// <inheritdoc />
     public async Task SavePluginConfigurationAsync(string pluginId, McpConfiguration config)
     {
         var settings = GetSettings();
-        settings.PluginConfigs[pluginId] = config;
+        lock (_lock)
+        {
+            settings.PluginConfigs[pluginId] = config;
+        }
         await SaveSettingsAsync(settings);
         
         ConfigurationChanged?.Invoke(this, new ConfigurationChangedEventArgs { PluginId = pluginId });
@@ -130,7 +148,10 @@ public class ConfigurationManager : IConfigurationService
     public async Task ResetPluginConfigurationAsync(string pluginId)
     {
         var settings = GetSettings();
-        settings.PluginConfigs.Remove(pluginId);
+        lock (_lock)
+        {
+            settings.PluginConfigs.Remove(pluginId);
+        }
         await SaveSettingsAsync(settings);
         
         var configPath = GetPluginConfigPath(pluginId);
@@ -146,9 +167,12 @@ public class ConfigurationManager : IConfigurationService
     public T? Get<T>(string key, T? defaultValue = default)
     {
         var values = GetSettings().Values;
-        return values != null && values.TryGetValue(key, out var value)
-            ? value.Deserialize<T>(JsonOptions)
-            : defaultValue;
+        lock (_lock)
+        {
+            return values != null && values.TryGetValue(key, out var value)
+                ? value.Deserialize<T>(JsonOptions)
+                : defaultValue;
+        }
     }
 
     /// <inheritdoc />

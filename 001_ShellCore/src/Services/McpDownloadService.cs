@@ -17,7 +17,7 @@ public class McpDownloadService : IMcpDownloadService, IDisposable
     private readonly string _installedManifestPath;
     private readonly JsonSerializerOptions _jsonOptions;
     private string? _machineFingerprint;
-    private McpDownloadResponse? _lastDownloadInfo;
+    private readonly Dictionary<string, McpDownloadResponse> _lastDownloadInfo = new();
 
     private const string DefaultLicenseServerUrl = "https://api.brilenoai.example";
 
@@ -115,7 +115,7 @@ public class McpDownloadService : IMcpDownloadService, IDisposable
             }
 
             // Store download info for install step
-            _lastDownloadInfo = downloadInfo;
+            _lastDownloadInfo[mcpProductId] = downloadInfo;
 
             // Step 2: Download the package from the returned URL
             var tempFilePath = Path.Combine(_tempDirectory, $"{mcpProductId}-{downloadInfo.PackageType}-v{downloadInfo.Version}.zip");
@@ -173,6 +173,21 @@ public class McpDownloadService : IMcpDownloadService, IDisposable
 
             // Extract to plugins directory
             var targetDir = Path.Combine(_pluginsDirectory, mcpProductId);
+
+            // Extract beside the old version first, so an archive that fails leaves it in place
+            var extractDir = targetDir + ".new";
+            if (Directory.Exists(extractDir))
+                Directory.Delete(extractDir, recursive: true);
+            try
+            {
+                ZipFile.ExtractToDirectory(zipPath, extractDir);
+            }
+            catch
+            {
+                if (Directory.Exists(extractDir))
+                    Directory.Delete(extractDir, recursive: true);
+                throw;
+            }
             
             // Remove old version if exists
             if (Directory.Exists(targetDir))
@@ -180,11 +195,12 @@ public class McpDownloadService : IMcpDownloadService, IDisposable
                 Directory.Delete(targetDir, recursive: true);
             }
 
-            ZipFile.ExtractToDirectory(zipPath, targetDir);
+            Directory.Move(extractDir, targetDir);
 
             // Check if tools.json exists, if not create from manifest
             var toolsJsonPath = Path.Combine(targetDir, "tools.json");
-            var version = _lastDownloadInfo?.Version ?? "1.0.0";
+            var downloadInfo = _lastDownloadInfo.GetValueOrDefault(mcpProductId);
+            var version = downloadInfo?.Version ?? "1.0.0";
 
             if (File.Exists(toolsJsonPath))
             {
@@ -203,8 +219,8 @@ public class McpDownloadService : IMcpDownloadService, IDisposable
             }
 
             // Update installed MCPs tracking
-            var packageType = _lastDownloadInfo?.PackageType ?? "free";
-            var toolCount = _lastDownloadInfo?.ToolCount ?? 0;
+            var packageType = downloadInfo?.PackageType ?? "free";
+            var toolCount = downloadInfo?.ToolCount ?? 0;
             var installedMcp = new InstalledMcp
             {
                 McpProductId = mcpProductId,
@@ -217,7 +233,7 @@ public class McpDownloadService : IMcpDownloadService, IDisposable
             await SaveInstalledMcpAsync(installedMcp);
 
             // Clear the download info cache
-            _lastDownloadInfo = null;
+            _lastDownloadInfo.Remove(mcpProductId);
 
             // Clean up temp file
             try { File.Delete(zipPath); } catch { /* Ignore cleanup errors */ }
@@ -305,7 +321,7 @@ public class McpDownloadService : IMcpDownloadService, IDisposable
 
     #region Private Methods
 
-    private async Task<InstalledManifest> LoadInstalledManifestAsync()
+    private async Task<InstalledManifest> LoadInstalledManifestAsync(bool forUpdate = false)
     {
         try
         {
@@ -315,9 +331,10 @@ public class McpDownloadService : IMcpDownloadService, IDisposable
                 return JsonSerializer.Deserialize<InstalledManifest>(json, _jsonOptions) ?? new InstalledManifest();
             }
         }
-        catch
+        catch when (!forUpdate)
         {
-            // Return empty manifest on error
+            // Return empty manifest on error; an update throws instead, so that it does not save
+            // the empty manifest over the file
         }
         return new InstalledManifest();
     }
@@ -330,14 +347,14 @@ public class McpDownloadService : IMcpDownloadService, IDisposable
 
     private async Task SaveInstalledMcpAsync(InstalledMcp mcp)
     {
-        var manifest = await LoadInstalledManifestAsync();
+        var manifest = await LoadInstalledManifestAsync(forUpdate: true);
         manifest.InstalledMcps[mcp.McpProductId] = mcp;
         await SaveInstalledManifestAsync(manifest);
     }
 
     private async Task RemoveInstalledMcpAsync(string mcpProductId)
     {
-        var manifest = await LoadInstalledManifestAsync();
+        var manifest = await LoadInstalledManifestAsync(forUpdate: true);
         manifest.InstalledMcps.Remove(mcpProductId);
         await SaveInstalledManifestAsync(manifest);
     }

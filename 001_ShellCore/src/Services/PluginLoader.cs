@@ -86,11 +86,12 @@ public class PluginLoader : IDisposable
     /// </summary>
     public Task<IMcpPlugin?> LoadPluginFromPathAsync(string assemblyPath)
     {
+        PluginLoadContext? loadContext = null;
         try
         {
             // Each load gets its own context, so the same file can be loaded again after an
             // unload.
-            var loadContext = new PluginLoadContext(assemblyPath);
+            loadContext = new PluginLoadContext(assemblyPath);
             var assembly = loadContext.LoadFromAssemblyPath(assemblyPath);
             
             // Find the plugin implementation
@@ -98,25 +99,35 @@ public class PluginLoader : IDisposable
                 .FirstOrDefault(t => typeof(IMcpPlugin).IsAssignableFrom(t) && !t.IsAbstract);
             
             // pluginType is the first concrete IMcpPlugin implementation in the assembly; with
-            // none, nothing is registered.
+            // none, nothing is registered and the context is unloaded.
             if (pluginType == null)
+            {
+                loadContext.Unload();
                 return Task.FromResult<IMcpPlugin?>(null);
+            }
             
             // Activator.CreateInstance needs a public parameterless constructor; without one it
             // throws and the catch returns null.
             var plugin = Activator.CreateInstance(pluginType) as IMcpPlugin;
             if (plugin == null)
+            {
+                loadContext.Unload();
                 return Task.FromResult<IMcpPlugin?>(null);
+            }
             
             // Registration happens only after instantiation succeeds; an existing entry with the
-            // same Id is overwritten.
+            // same Id is unloaded and replaced.
+            if (_loadedPlugins.TryGetValue(plugin.Id, out var previous))
+                previous.LoadContext.Unload();
             _loadedPlugins[plugin.Id] = new LoadedPlugin(plugin, loadContext, assemblyPath);
             return Task.FromResult<IMcpPlugin?>(plugin);
         }
-        catch
+        catch (Exception ex)
         {
-            // Any load, type scan or activation error is swallowed and reported only as a null
-            // result.
+            // Any load, type scan or activation error is written to stderr, its context is
+            // unloaded, and the result is null.
+            Console.Error.WriteLine($"Failed to load plugin from {assemblyPath}: {ex.Message}");
+            loadContext?.Unload();
             return Task.FromResult<IMcpPlugin?>(null);
         }
     }

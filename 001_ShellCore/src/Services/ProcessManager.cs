@@ -84,9 +84,13 @@ public class ProcessManager : IDisposable
                 // Empty lines and the null that marks the end of the stream are dropped.
                 if (!string.IsNullOrEmpty(e.Data))
                 {
-                    managedProcess.OutputLog.Add(e.Data);
-                    // Keeps only the newest 1000 lines in each log.
-                    TrimLog(managedProcess.OutputLog);
+                    // Each log is locked while written and read, since readers run on other threads.
+                    lock (managedProcess.OutputLog)
+                    {
+                        managedProcess.OutputLog.Add(e.Data);
+                        // Keeps only the newest 1000 lines in each log.
+                        TrimLog(managedProcess.OutputLog);
+                    }
                 }
             };
             
@@ -94,8 +98,11 @@ public class ProcessManager : IDisposable
             {
                 if (!string.IsNullOrEmpty(e.Data))
                 {
-                    managedProcess.ErrorLog.Add(e.Data);
-                    TrimLog(managedProcess.ErrorLog);
+                    lock (managedProcess.ErrorLog)
+                    {
+                        managedProcess.ErrorLog.Add(e.Data);
+                        TrimLog(managedProcess.ErrorLog);
+                    }
                 }
             };
             
@@ -131,7 +138,7 @@ public class ProcessManager : IDisposable
             if (process.HasExited)
             {
                 // Get last error output for diagnostics
-                var lastError = string.Join("\n", managedProcess.ErrorLog.TakeLast(10));
+                var lastError = string.Join("\n", TakeLast(managedProcess.ErrorLog, 10));
                 return ServiceStatus.Error($"Process exited immediately. Exit code: {process.ExitCode}. {lastError}");
             }
             
@@ -209,7 +216,7 @@ public class ProcessManager : IDisposable
             {
                 // An exit that left stderr output is reported as an error with its last 5 lines;
                 // an exit without any is a plain Stopped, whatever the exit code.
-                var lastError = string.Join("\n", managed.ErrorLog.TakeLast(5));
+                var lastError = string.Join("\n", TakeLast(managed.ErrorLog, 5));
                 if (!string.IsNullOrEmpty(lastError))
                     return Task.FromResult(ServiceStatus.Error($"Process exited with code {managed.Process.ExitCode}. {lastError}"));
                 return Task.FromResult(ServiceStatus.Stopped);
@@ -234,7 +241,7 @@ public class ProcessManager : IDisposable
         
         // Returns a copy of at most maxLines of the newest lines, for example 100 of the 1000
         // kept.
-        return managed.OutputLog.TakeLast(maxLines).ToList();
+        return TakeLast(managed.OutputLog, maxLines);
     }
     
     /// <summary>
@@ -245,7 +252,7 @@ public class ProcessManager : IDisposable
         if (!_processes.TryGetValue(pluginId, out var managed))
             return Array.Empty<string>();
         
-        return managed.ErrorLog.TakeLast(maxLines).ToList();
+        return TakeLast(managed.ErrorLog, maxLines);
     }
     
     /// <summary>
@@ -290,6 +297,15 @@ public class ProcessManager : IDisposable
     {
         if (log.Count > maxLines)
             log.RemoveRange(0, log.Count - maxLines);
+    }
+    
+    /// <summary>
+    /// A copy of the newest lines, taken under the log's lock.
+    /// </summary>
+    private static List<string> TakeLast(List<string> log, int count)
+    {
+        lock (log)
+            return log.TakeLast(count).ToList();
     }
     
     private void OnProcessStatusChanged(string pluginId, ServiceState state)
