@@ -93,10 +93,18 @@ public class UiTests
         Assert.True(notes.Tools.Single(t => t.Name == "export_notes").IsLocked);
         await page.ToggleToolCommand.ExecuteAsync(listNotes);
         Assert.False(listNotes.IsEnabled);
+        await McpService.Instance.RefreshLicenseStatusAsync();
+        Assert.False(listNotes.IsEnabled);
 
         var reread = (McpSettingsService)Activator.CreateInstance(typeof(McpSettingsService), nonPublic: true)!;
         Assert.Contains("list_notes", reread.GetMcpState("notes-mcp").DisabledTools);
-        await McpService.Instance.ReloadMcpsAsync();
+        // A reload called on the UI thread changes the bound list there
+        var (offThread, reloaded) = (false, false);
+        McpService.Instance.McpList.CollectionChanged += (_, _) => offThread |= !Dispatcher.UIThread.CheckAccess();
+        McpService.Instance.PropertyChanged += (_, e) => reloaded |= e.PropertyName == nameof(McpService.McpList);
+        McpService.Instance.ReloadMcps();
+        await WaitForAsync(() => reloaded ? McpService.Instance : null);
+        Assert.False(offThread);
         Assert.False(McpService.Instance.McpList.Single(m => m.Id == "notes-mcp").Tools.Single(t => t.Name == "list_notes").IsEnabled);
 
         await page.ToggleToolCommand.ExecuteAsync(McpService.Instance.McpList.Single(m => m.Id == "notes-mcp").Tools.Single(t => t.Name == "list_notes"));
@@ -115,11 +123,17 @@ public class UiTests
         store.SelectedProduct = calendar;
         Dispatcher.UIThread.RunJobs();
 
+        var texts = new List<string>();
+        calendar.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(McpStoreItem.InstallButtonText)) texts.Add(calendar.InstallButtonText); };
         var install = View<McpStoreView>(window).GetVisualDescendants().OfType<Button>()
             .Single(b => b.Command == store.InstallMcpCommand && b.IsEffectivelyVisible);
         install.Command!.Execute(null);
         await WaitForAsync(() => calendar.InstallationStatus == McpInstallationStatus.Installed ? calendar : null);
         Assert.True(McpService.Instance.McpList.Single(m => m.Id == "calendar-mcp").IsLocked);
+        // The button text follows the download, and offers an update once a newer version is out
+        Assert.Contains(texts, t => t.StartsWith("Installing") && t.Contains("100"));
+        calendar.AvailableVersion = "1.0.0";
+        Assert.Equal("Update", texts[^1]);
 
         await store.StartTrialCommand.ExecuteAsync(null);
         Assert.Equal("Trials are not available", store.ErrorMessage);
@@ -134,6 +148,18 @@ public class UiTests
         await store.UninstallMcpCommand.ExecuteAsync(calendar);
         Assert.DoesNotContain(McpService.Instance.McpList, m => m.Id == "calendar-mcp");
         window.Close();
+
+        // Built off the UI thread and reloaded twice at once, a store fills its list on the UI thread, once
+        var (offThread, changes) = (false, 0);
+        var elsewhere = await Task.Run(() =>
+        {
+            var built = new McpStoreViewModel();
+            built.Products.CollectionChanged += (_, _) => (offThread, changes) = (offThread || !Dispatcher.UIThread.CheckAccess(), changes + 1);
+            return built;
+        });
+        await Task.WhenAll(elsewhere.LoadProductsAsync(), elsewhere.LoadProductsAsync());
+        await WaitForAsync(() => changes >= 9 ? elsewhere : null);
+        Assert.Equal((2, false), (elsewhere.Products.Count, offThread));
     }
 
     [AvaloniaFact]

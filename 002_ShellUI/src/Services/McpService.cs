@@ -87,8 +87,9 @@ public partial class McpService : ObservableObject
                             McpList.Add(mcp);
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        Console.Error.WriteLine($"Failed to load MCP manifest {manifestPath}: {ex.Message}");
                     }
                 }
             }
@@ -145,10 +146,12 @@ public partial class McpService : ObservableObject
 
     private async Task ApplyLicenseStatusAsync(McpDefinition mcp)
     {
+        // The user's saved choice holds on every pass, so a refresh never turns a disabled MCP on
+        var savedEnabled = McpSettingsService.Instance.GetMcpState(mcp.Id).Enabled;
         if (_installationGate == null)
         {
             mcp.IsLocked = false;
-            mcp.IsEnabled = true;
+            mcp.IsEnabled = savedEnabled;
             return;
         }
 
@@ -161,12 +164,12 @@ public partial class McpService : ObservableObject
             mcp.IsInTrial = result.IsInTrial;
             mcp.TrialDaysRemaining = result.TrialDaysRemaining;
             mcp.CanStartTrial = result.CanStartTrial;
-            mcp.IsEnabled = result.Allowed;
+            mcp.IsEnabled = result.Allowed && savedEnabled;
         }
         catch (Exception)
         {
             mcp.IsLocked = false;
-            mcp.IsEnabled = true;
+            mcp.IsEnabled = savedEnabled;
         }
     }
 
@@ -184,12 +187,13 @@ public partial class McpService : ObservableObject
     {
         if (_downloadService == null) return;
 
+        McpDefinition? mcp = null;
         try
         {
             var newVersion = await _downloadService.CheckPackageNeedsUpdateAsync(mcpProductId);
             if (newVersion == null) return;
 
-            var mcp = McpList.FirstOrDefault(m => m.Id == mcpProductId);
+            mcp = McpList.FirstOrDefault(m => m.Id == mcpProductId);
             if (mcp == null) return;
 
             mcp.InstallationStatus = McpInstallationStatus.Installing;
@@ -213,6 +217,9 @@ public partial class McpService : ObservableObject
         }
         catch (Exception)
         {
+            // As after a failed update, the installed package stays as it was
+            if (mcp != null)
+                mcp.InstallationStatus = McpInstallationStatus.Installed;
         }
     }
 
@@ -317,12 +324,9 @@ public partial class McpService : ObservableObject
 
     public void ReloadMcps()
     {
-        _isInitialized = false;
-        Task.Run(async () => await InitializeAsync()).Wait();
-        OnPropertyChanged(nameof(McpList));
-        OnPropertyChanged(nameof(ActiveMcpCount));
-        OnPropertyChanged(nameof(TotalMcpCount));
-        OnPropertyChanged(nameof(LockedMcpCount));
+        // Runs on the caller's thread, not the thread pool, so the bound list changes on the UI
+        // thread; the reload finishes after this returns.
+        _ = ReloadMcpsAsync();
     }
 
     public async Task ReloadMcpsAsync()
@@ -378,6 +382,7 @@ public partial class McpService : ObservableObject
             mcp.UserTier = ParseToolTier(accessResponse.UserTier);
 
             var accessibleToolsDict = accessResponse.Tools.ToDictionary(t => t.Name, t => t);
+            var disabledTools = McpSettingsService.Instance.GetMcpState(mcp.Id).DisabledTools;
 
             foreach (var tool in mcp.Tools)
             {
@@ -386,13 +391,13 @@ public partial class McpService : ObservableObject
                     tool.Tier = ParseToolTier(access.Tier);
                     tool.RequiredTier = ParseToolTier(access.RequiredTier);
                     tool.IsLocked = !access.Accessible;
-                    tool.IsEnabled = access.Accessible;
+                    tool.IsEnabled = access.Accessible && !disabledTools.Contains(tool.Name);
                 }
                 else
                 {
                     tool.Tier = ToolTier.Free;
                     tool.IsLocked = false;
-                    tool.IsEnabled = true;
+                    tool.IsEnabled = !disabledTools.Contains(tool.Name);
                 }
             }
 

@@ -57,9 +57,8 @@ public class TrayIconService : IDisposable
 
             // Load icon from resources
             var iconUri = new Uri("avares://Shell.UI/Assets/tray-icon.png");
-            // The stream is not disposed here; WindowIcon is built from it and the lifetime is
-            // left to that object.
-            var iconStream = AssetLoader.Open(iconUri);
+            // WindowIcon copies the image, so the stream is disposed once it is built.
+            using var iconStream = AssetLoader.Open(iconUri);
             var icon = new WindowIcon(iconStream);
 
             // Create tray icon

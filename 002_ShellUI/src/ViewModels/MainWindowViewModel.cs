@@ -35,9 +35,8 @@ public partial class MainWindowViewModel : ViewModelBase
         // Subscribe to MCP count changes to update status indicator
         _mcpService.PropertyChanged += (s, e) =>
         {
-            // Only the active count raises refreshes; a change to the total alone leaves
-            // StatusText stale.
-            if (e.PropertyName == nameof(McpService.ActiveMcpCount))
+            // The active and the total count both refresh StatusText.
+            if (e.PropertyName is nameof(McpService.ActiveMcpCount) or nameof(McpService.TotalMcpCount))
             {
                 OnPropertyChanged(nameof(StatusText));
                 OnPropertyChanged(nameof(ServiceStatusColor));

@@ -82,9 +82,17 @@ public partial class McpStoreItem : ObservableObject
     [NotifyPropertyChangedFor(nameof(IsInstalling), nameof(InstallButtonText), nameof(CanInstall), nameof(CanUninstall), nameof(IsInstalledAndActive), nameof(CanInstallAfterPurchase))]
     private McpInstallationStatus _installationStatus = McpInstallationStatus.NotInstalled;
     
-    [ObservableProperty] private string? _installedVersion;
-    [ObservableProperty] private string? _availableVersion;
-    [ObservableProperty] private double _downloadProgress;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasUpdate), nameof(InstallButtonText), nameof(CanInstall), nameof(VersionDisplay))]
+    private string? _installedVersion;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasUpdate), nameof(InstallButtonText), nameof(CanInstall), nameof(VersionDisplay))]
+    private string? _availableVersion;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(InstallButtonText))]
+    private double _downloadProgress;
     
     // Tool counts
     [ObservableProperty]

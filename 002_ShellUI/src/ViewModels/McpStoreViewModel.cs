@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -79,8 +80,7 @@ public partial class McpStoreViewModel : ViewModelBase
         {
             var products = await _purchaseService.GetAvailableProductsAsync();
 
-            // Products is cleared and refilled in place, on the thread that started the load.
-            Products.Clear();
+            var items = new List<McpStoreItem>();
             var mcpService = McpService.Instance;
             var fingerprint = _getMachineFingerprint();
 
@@ -134,8 +134,17 @@ public partial class McpStoreViewModel : ViewModelBase
                 // This sets the item status to Active/Trial if they have access
                 _ = LoadToolAccessInfoAsync(item, fingerprint);
 
-                Products.Add(item);
+                items.Add(item);
             }
+
+            // Products is cleared and refilled in place in one step on the UI thread, so neither a
+            // load on another thread nor an overlapping reload changes it elsewhere or mixes items.
+            await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                Products.Clear();
+                foreach (var item in items)
+                    Products.Add(item);
+            });
         }
         catch (Exception ex)
         {
