@@ -6,7 +6,7 @@ namespace Shell.Core.Interfaces;
 /// Service for managing application configuration.
 /// 設定管理サービス
 /// </summary>
-public partial interface IConfigurationService
+public interface IConfigurationService
 {
     /// <summary>
     /// Event raised when configuration changes.

@@ -10,7 +10,7 @@ namespace Shell.Core.Interfaces;
 /// Service for license validation and trial management.
 /// Shell-level licensing is separate from per-MCP licensing.
 /// </summary>
-public partial interface ILicenseService
+public interface ILicenseService
 {
     /// <summary>
     /// Event raised when license status changes.

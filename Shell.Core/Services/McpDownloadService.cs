@@ -466,8 +466,8 @@ public class McpDownloadService : IMcpDownloadService, IDisposable
     /// </summary>
     public async Task<InstallResult> UpdatePackageTierAsync(string mcpProductId, IProgress<double>? progress = null)
     {
-        var needsUpdate = await CheckPackageNeedsUpdateAsync(mcpProductId);
-        if (needsUpdate == null)
+        var newPackageType = await CheckPackageNeedsUpdateAsync(mcpProductId);
+        if (newPackageType == null)
             return InstallResult.Fail("No package update needed");
 
         // Download new package

@@ -177,7 +177,7 @@ public partial class McpDefinition : ObservableObject
                 // Any tier other than Free reads as licensed here, Trial included, when IsInTrial
                 // is false.
                 if (UserTier != ToolTier.Free)
-                    return $"Licensed";
+                    return "Licensed";
                 return "Free";
             }
             // A purchase requirement outranks LockReason, so a custom reason is hidden whenever

@@ -34,8 +34,7 @@ public partial class McpService : ObservableObject
 
     private McpService()
     {
-        var baseDir = AppContext.BaseDirectory;
-        _pluginsPath = Path.Combine(baseDir, "plugins");
+        _pluginsPath = Path.Combine(AppContext.BaseDirectory, "plugins");
     }
 
     public void SetMachineFingerprint(string fingerprint)
@@ -190,8 +189,8 @@ public partial class McpService : ObservableObject
         McpDefinition? mcp = null;
         try
         {
-            var newVersion = await _downloadService.CheckPackageNeedsUpdateAsync(mcpProductId);
-            if (newVersion == null) return;
+            var newPackageType = await _downloadService.CheckPackageNeedsUpdateAsync(mcpProductId);
+            if (newPackageType == null) return;
 
             mcp = McpList.FirstOrDefault(m => m.Id == mcpProductId);
             if (mcp == null) return;

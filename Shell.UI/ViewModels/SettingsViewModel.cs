@@ -61,10 +61,9 @@ public partial class SettingsViewModel : ViewModelBase
     private void LoadSettings()
     {
         // Machine ID
-        var mcpService = McpService.Instance;
         // The ID shown to the user comes from the MCP fingerprint, not from the fingerprint that
         // ChallengeResponseAuth computes for itself.
-        MachineId = FormatMachineId(mcpService.MachineFingerprint);
+        MachineId = FormatMachineId(McpService.Instance.MachineFingerprint);
 
         // Load from settings
         StartWithWindows = _settingsService.StartWithWindows;
@@ -198,7 +197,7 @@ public partial class SettingsViewModel : ViewModelBase
     private void CheckForUpdates()
     {
         // For now, just show that we're up to date
-        LatestVersion = "1.0.1";
+        LatestVersion = CurrentVersion;
     }
 
     [RelayCommand]
